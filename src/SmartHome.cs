@@ -8,6 +8,7 @@ using System.Security.Principal;
 using System.Security.AccessControl;
 using System.Web.Script.Serialization;
 using System.Management;
+using System.Net.NetworkInformation;
 
 
 
@@ -26,8 +27,95 @@ namespace SmartHome
         public string bigpic { get; set; }
         public string cmdline { get; set; }
     }
+
+    public static class JSON
+    {
+        public static T ConvertFromJson<T>(string json)
+        {
+            return new JavaScriptSerializer().Deserialize<T>(json);
+        }
+
+        public static string ConvertToJson(object obj)
+        {
+            return new JavaScriptSerializer().Serialize(obj);
+        }
+    }
+
+    /// <summary>
+    /// Values of this machine that go into the portal's URLs; each is empty, or false, where it
+    /// can't be read.
+    /// </summary>
+    public static class SystemInfo
+    {
+        public static bool IsConnected()
+        {
+            return NetworkInterface.GetIsNetworkAvailable();
+        }
+
+        public static string GetMachineType()
+        {
+            return QueryWmi("root\\cimv2", "Win32_ComputerSystem", "Model");
+        }
+
+        public static string GetSerialNo()
+        {
+            return QueryWmi("root\\cimv2", "Win32_BIOS", "SerialNumber");
+        }
+
+        /// <summary>
+        /// The MAC address of the first adapter that is up and not loopback, e.g. "00163E0A1B2C".
+        /// </summary>
+        public static string GetMac()
+        {
+            try
+            {
+                NetworkInterface adapter = NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback);
+                if (adapter != null)
+                {
+                    return adapter.GetPhysicalAddress().ToString();
+                }
+            }
+            catch (Exception e)
+            {
+                LogHelper.Info(e.Message);
+            }
+            return string.Empty;
+        }
+
+        /// <summary>
+        /// The first non-empty value of a property of a WMI class, or "" when none can be read.
+        /// </summary>
+        internal static string QueryWmi(string scope, string className, string property)
+        {
+            try
+            {
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, "SELECT " + property + " FROM " + className))
+                {
+                    foreach (ManagementBaseObject obj in searcher.Get())
+                    {
+                        if (obj[property] != null)
+                        {
+                            return obj[property].ToString().Trim();
+                        }
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                LogHelper.Info(e.Message);
+            }
+            return string.Empty;
+        }
+    }
+
     public class App : Application
     {        
+        [STAThread]
+        public static void Main()
+        {
+            new App().Run();
+        }
+
         protected override void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
