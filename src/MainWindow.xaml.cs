@@ -226,6 +226,7 @@ namespace SmartHome
             wbrViewContent.ObjectForScripting = scptObj;
 
             netCallBack = new GetLocalMachineInfo.NetStateChangedCallback(NetworkStateChanged);
+            minfo.RegisterNetStateChangedCallback(netCallBack);
         }
 
         /// <summary>
