@@ -1,0 +1,7 @@
+namespace SmartHome.ViewModel
+{
+    public class AboutWindowVM
+    {
+        public string Version { get; set; }
+    }
+}
