@@ -1019,6 +1019,7 @@ namespace SmartHome
             checkOpenUrl.Interval = new TimeSpan(0, 0, 0);
             checkOpenUrl.Tick += CheckOpenUrl_Tick;
 
+            bgdWorker2.DoWork += BgdWorker2_DoWork;
             bgdWorker2.RunWorkerAsync();
 
             new Thread(() =>
@@ -2024,6 +2025,26 @@ namespace SmartHome
         void SystemEvents_DisplaySettingsChanged(object sender, EventArgs e)
         {
             AdjustWindowPosition(false);
+        }
+
+        private void wbrViewContent_LoadCompleted(object sender, NavigationEventArgs e)
+        {
+            // Once the portal, not the empty page, has loaded, the page's time reports and storage
+            // are ready, and a tab or sign-in pending from the start-up arguments is acted on.
+            IsLoadPage = true;
+            if (!bEmptyPageLoaded)
+            {
+                bTimeReportScriptReady = true;
+                SetLocalStorage();
+                if (TabId != string.Empty && TabUrl != string.Empty)
+                {
+                    checkOpenUrl.Start();
+                }
+                if (NeedSign_in)
+                {
+                    checkSign_in.Start();
+                }
+            }
         }
 
         private void wbrViewContent_Navigating(object sender, NavigatingCancelEventArgs e)
