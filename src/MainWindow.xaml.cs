@@ -240,7 +240,8 @@ namespace SmartHome
             // speaker whose id matches deviceId (ignoring case) has its attributes copied into
             // device, and the scan stops there. Each speaker listed before it is sent to the page
             // on its own, as a messageType 3, type 200001 status written through the same device
-            // object. When the reply parses to no fields, the request is sent once more; a non-OK
+            // object, so the matching speaker's id is written back into device when it is found.
+            // When the reply parses to no fields, the request is sent once more; a non-OK
             // status is not retried. Errors are only logged.
             try
             {
@@ -260,6 +261,7 @@ namespace SmartHome
                         {
                             if (String.Compare(status.device_id, deviceId, StringComparison.OrdinalIgnoreCase) == 0)
                             {
+                                device.device.deviceId = deviceId;
                                 device.body.attributes = status.attributes;
                                 break;
                             }
@@ -306,6 +308,7 @@ namespace SmartHome
                                 {
                                     if (String.Compare(status.device_id, deviceId, StringComparison.OrdinalIgnoreCase) == 0)
                                     {
+                                        device.device.deviceId = deviceId;
                                         device.body.attributes = status.attributes;
                                         break;
                                     }
@@ -1949,7 +1952,7 @@ namespace SmartHome
             // Each attempt picks a host from webSocket_Addr at random, so a reconnect may go to a
             // different host. Token, evritraId, mac, sn and pctype travel in the query string. A
             // failed Connect is only logged; ws stays assigned with its handlers attached.
-            int i = new Random().Next(0, 4);
+            int i = new Random().Next(0, webSocket_Addr.Count);
             try
             {
                 ws = new WebSocket("wss://" + webSocket_Addr[i] + "/ws?token=" + Token + "&evritraId=" + EvritraId + "&mac=" + MacAdd + "&sn=" + SN + "&pctype=" + MachType);
