@@ -3305,7 +3305,7 @@ namespace SmartHome
                         }
 
                         Natives.SetParent(taskbarIconPicture.Handle, (IntPtr)ReBarWindow32Handle);
-                        Natives.SetWindowPos(taskbarIconPicture.Handle, (IntPtr)MSTaskSwWClassHandle, OriginalLeftDifference, (rMSTaskSwWClass.Bottom - rMSTaskSwWClass.Top - taskbarIconPicture.Height) / 2, taskbarIconPicture.Height, taskbarIconPicture.Height, 1);
+                        Natives.SetWindowPos(taskbarIconPicture.Handle, (IntPtr)MSTaskSwWClassHandle, OriginalLeftDifference, (rMSTaskSwWClass.Bottom - rMSTaskSwWClass.Top - taskbarIconPicture.Height) / 2, taskbarIconPicture.Width, taskbarIconPicture.Height, 1);
                         Natives.MoveWindow(MSTaskSwWClassHandle, taskbarIconPicture.Width + OriginalLeftDifference, 0, rMSTaskSwWClass.Right - rMSTaskSwWClass.Left - taskbarIconPicture.Width, rRebarWindow32.Bottom - rRebarWindow32.Top, 1);
                         // Stored so the next tick can tell whether the shell has moved the task
                         // list back.
