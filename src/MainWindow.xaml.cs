@@ -2858,10 +2858,12 @@ namespace SmartHome
 
             if (ostype == OSTYPE.Windows_10 && this.Width > 3 && !bEmptyPageLoaded && IsActive)
             {
+                taskbarIconPicture.Image?.Dispose();
                 taskbarIconPicture.Image = System.Drawing.Image.FromFile(strPicturePathActive);
             }
             else
             {
+                taskbarIconPicture.Image?.Dispose();
                 taskbarIconPicture.Image = System.Drawing.Image.FromFile(strPicturePathNormal);
             }
         }
@@ -2871,6 +2873,7 @@ namespace SmartHome
             // Decided on hover, before the click itself changes the foreground window. A visible
             // window that is behind something other than the tray, or the window with this
             // caption, is raised by the next click instead of being hidden.
+            taskbarIconPicture.Image?.Dispose();
             taskbarIconPicture.Image = System.Drawing.Image.FromFile(strPicturePathHover);
             IntPtr existHandle = Natives.FindWindowByCaption(IntPtr.Zero, "联想智能家庭");
             IntPtr fgWnd = Natives.GetForegroundWindow();
@@ -2897,6 +2900,7 @@ namespace SmartHome
         /// </summary>
         void TaskbarIconPicture_MouseDown(object sender, System.Windows.Forms.MouseEventArgs e)
         {
+            taskbarIconPicture.Image?.Dispose();
             taskbarIconPicture.Image = System.Drawing.Image.FromFile(strPicturePathPress);
         }
 
