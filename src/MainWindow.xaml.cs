@@ -824,9 +824,9 @@ namespace SmartHome
                             infoBuf.Append(line);
                             while (!string.IsNullOrEmpty(line))
                             {
+                                line = sr.ReadLine();
                                 infoBuf.Append("\r\n");
                                 infoBuf.Append(line);
-                                line = sr.ReadLine();
                             }
                         }
                         fsDevice.Close();
