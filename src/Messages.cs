@@ -4,28 +4,36 @@ using System.Net;
 namespace SmartHome
 {
     /// <summary>
+    /// A message that JSON reads and writes with the fields that none of its properties name.
+    /// </summary>
+    public abstract class JsonMessage
+    {
+        internal IDictionary<string, object> fields = new Dictionary<string, object>();
+    }
+
+    /// <summary>
     /// A device message from the socket, as the page's setDeviceStatus takes it.
     /// </summary>
-    public class DeviceStatusInfo
+    public class DeviceStatusInfo : JsonMessage
     {
         public Device device { get; set; }
         public Body body { get; set; }
         public int messageType { get; set; }
     }
 
-    public class Device
+    public class Device : JsonMessage
     {
         public string deviceId { get; set; }
         public string deviceType { get; set; }
         public bool status { get; set; }
     }
 
-    public class Body
+    public class Body : JsonMessage
     {
         public List<Attributes> attributes { get; set; }
     }
 
-    public class Attributes
+    public class Attributes : JsonMessage
     {
         public string attribute_id { get; set; }
     }
@@ -47,7 +55,7 @@ namespace SmartHome
     /// <summary>
     /// One line of the user-centre message file.
     /// </summary>
-    public class UserCenterMsgInfo
+    public class UserCenterMsgInfo : JsonMessage
     {
         public long msgid { get; set; }
         public int read { get; set; }

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows;
 using System.Windows.Threading;
@@ -32,12 +34,56 @@ namespace SmartHome
     {
         public static T ConvertFromJson<T>(string json)
         {
-            return new JavaScriptSerializer().Deserialize<T>(json);
+            return Serializer().Deserialize<T>(json);
         }
 
         public static string ConvertToJson(object obj)
         {
-            return new JavaScriptSerializer().Serialize(obj);
+            return Serializer().Serialize(obj);
+        }
+
+        static JavaScriptSerializer Serializer()
+        {
+            JavaScriptSerializer serializer = new JavaScriptSerializer();
+            serializer.RegisterConverters(new JavaScriptConverter[] { new KeepFieldsConverter() });
+            return serializer;
+        }
+    }
+
+    /// <summary>
+    /// Reads and writes the messages through their properties, and carries the fields that no
+    /// property names along unchanged, so a message written back loses none of them.
+    /// </summary>
+    class KeepFieldsConverter : JavaScriptConverter
+    {
+        public override IEnumerable<Type> SupportedTypes
+        {
+            get { return new[] { typeof(DeviceStatusInfo), typeof(Device), typeof(Body), typeof(Attributes), typeof(UserCenterMsgInfo) }; }
+        }
+
+        public override object Deserialize(IDictionary<string, object> dictionary, Type type, JavaScriptSerializer serializer)
+        {
+            JsonMessage message = (JsonMessage)Activator.CreateInstance(type);
+            foreach (PropertyInfo property in type.GetProperties())
+            {
+                object value;
+                if (dictionary.TryGetValue(property.Name, out value))
+                {
+                    property.SetValue(message, serializer.ConvertToType(value, property.PropertyType), null);
+                }
+            }
+            message.fields = dictionary;
+            return message;
+        }
+
+        public override IDictionary<string, object> Serialize(object obj, JavaScriptSerializer serializer)
+        {
+            Dictionary<string, object> result = new Dictionary<string, object>(((JsonMessage)obj).fields);
+            foreach (PropertyInfo property in obj.GetType().GetProperties())
+            {
+                result[property.Name] = property.GetValue(obj, null);
+            }
+            return result;
         }
     }
 
