@@ -2403,7 +2403,7 @@ namespace SmartHome
             }
             catch (Exception err) 
             {
-                LogHelper.Info(err.Message.ToString());
+                LogHelper.Info(err.Message);
             }
         }
 
@@ -3268,8 +3268,8 @@ namespace SmartHome
                             taskbarIconPicture.Width = Convert.ToInt32(taskbarIconPicture.Height * 1.2);
                         }
 
-                        Natives.SetParent(taskbarIconPicture.Handle, (IntPtr)ReBarWindow32Handle);
-                        Natives.SetWindowPos(taskbarIconPicture.Handle, (IntPtr)MSTaskSwWClassHandle, (rMSTaskSwWClass.Right - rMSTaskSwWClass.Left - taskbarIconPicture.Width) / 2, OriginalTopDifference, taskbarIconPicture.Width, taskbarIconPicture.Height, 1);
+                        Natives.SetParent(taskbarIconPicture.Handle, ReBarWindow32Handle);
+                        Natives.SetWindowPos(taskbarIconPicture.Handle, MSTaskSwWClassHandle, (rMSTaskSwWClass.Right - rMSTaskSwWClass.Left - taskbarIconPicture.Width) / 2, OriginalTopDifference, taskbarIconPicture.Width, taskbarIconPicture.Height, 1);
                         Natives.MoveWindow(MSTaskSwWClassHandle, 0, taskbarIconPicture.Height + OriginalTopDifference, rRebarWindow32.Right - rRebarWindow32.Left, rMSTaskSwWClass.Bottom - rMSTaskSwWClass.Top - taskbarIconPicture.Height, 1);
                         // Stored so the next tick can tell whether the shell has moved the task
                         // list back.
@@ -3308,8 +3308,8 @@ namespace SmartHome
                             taskbarIconPicture.Height = Convert.ToInt32(taskbarIconPicture.Width / 1.2);
                         }
 
-                        Natives.SetParent(taskbarIconPicture.Handle, (IntPtr)ReBarWindow32Handle);
-                        Natives.SetWindowPos(taskbarIconPicture.Handle, (IntPtr)MSTaskSwWClassHandle, OriginalLeftDifference, (rMSTaskSwWClass.Bottom - rMSTaskSwWClass.Top - taskbarIconPicture.Height) / 2, taskbarIconPicture.Width, taskbarIconPicture.Height, 1);
+                        Natives.SetParent(taskbarIconPicture.Handle, ReBarWindow32Handle);
+                        Natives.SetWindowPos(taskbarIconPicture.Handle, MSTaskSwWClassHandle, OriginalLeftDifference, (rMSTaskSwWClass.Bottom - rMSTaskSwWClass.Top - taskbarIconPicture.Height) / 2, taskbarIconPicture.Width, taskbarIconPicture.Height, 1);
                         Natives.MoveWindow(MSTaskSwWClassHandle, taskbarIconPicture.Width + OriginalLeftDifference, 0, rMSTaskSwWClass.Right - rMSTaskSwWClass.Left - taskbarIconPicture.Width, rRebarWindow32.Bottom - rRebarWindow32.Top, 1);
                         // Stored so the next tick can tell whether the shell has moved the task
                         // list back.
