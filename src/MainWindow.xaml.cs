@@ -361,11 +361,11 @@ namespace SmartHome
             var EC = Encoding.UTF8;
             var sb = new StringBuilder();
 
-            foreach (var keyValuePair in paramTable.Keys)
+            foreach (var key in paramTable.Keys)
             {
-                sb.Append(System.Web.HttpUtility.UrlEncode(keyValuePair.ToString(), EC));
+                sb.Append(System.Web.HttpUtility.UrlEncode(key.ToString(), EC));
                 sb.Append("=");
-                sb.Append(System.Web.HttpUtility.UrlEncode(paramTable[keyValuePair].ToString(), EC));
+                sb.Append(System.Web.HttpUtility.UrlEncode(paramTable[key].ToString(), EC));
                 sb.Append("&");
             }
 
@@ -3371,8 +3371,8 @@ namespace SmartHome
                 // the caption below exists. Local info updates and active time stop while the
                 // window has no focus; active time stops only when the window is wider than 3.
                 Thread.Sleep(150);
-                IntPtr widget = Natives.FindWindowByCaption(IntPtr.Zero, " - Adobe Flash Player");
-                if (widget == IntPtr.Zero)
+                IntPtr flashPlayer = Natives.FindWindowByCaption(IntPtr.Zero, " - Adobe Flash Player");
+                if (flashPlayer == IntPtr.Zero)
                 {
                     if (IsSmartMuteEnabled())
                     {
