@@ -171,7 +171,7 @@ namespace SmartHome
         /// <summary>
         /// Last TaskbarSizeMove value seen, used to detect changes.
         /// </summary>
-        int bTaskbarMove = 0;
+        int LastTaskbarSizeMove = 0;
         bool bBringToFront;
         /// <summary>
         /// Offsets of the task list inside the rebar before the icon was inserted.
@@ -2668,7 +2668,7 @@ namespace SmartHome
             SetOriginalPositionValues();
 
             RegistryKey key1 = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\Advanced");
-            bTaskbarMove = (int)key1.GetValue("TaskbarSizeMove", 0);
+            LastTaskbarSizeMove = (int)key1.GetValue("TaskbarSizeMove", 0);
             key1.Close();
 
             IntPtr TaskbarButtonParentHandle = IntPtr.Zero;
@@ -3187,9 +3187,9 @@ namespace SmartHome
                 // TaskbarSizeMove is compared with the value seen on the last tick. When it
                 // changes and one of the bands below is found inside the rebar, the task list's
                 // original offset is measured again.
-                if (iTaskbarMove != bTaskbarMove)
+                if (iTaskbarMove != LastTaskbarSizeMove)
                 {
-                    bTaskbarMove = iTaskbarMove;
+                    LastTaskbarSizeMove = iTaskbarMove;
 
                     IntPtr toolbarHandle = IntPtr.Zero;
                     IntPtr addressHandle = IntPtr.Zero;
